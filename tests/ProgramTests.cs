@@ -7,7 +7,6 @@ namespace gpuoccontrol.Tests
     /// </summary>
     public class ProgramTests : System.IDisposable
     {
-
         private static readonly string BinPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(
             System.AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "src", "bin",
             new System.IO.DirectoryInfo(System.AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48"));
@@ -49,7 +48,6 @@ namespace gpuoccontrol.Tests
             return string.Concat(System.Linq.Enumerable.Select(System.IO.Directory.GetFiles(folder), System.IO.File.ReadAllText));
         }
 
-        /// <summary>Reads an INI file into "section/key" = value.</summary>
         /// <summary>Sets the registry values the s jobs read, flushed so that the program sees them.</summary>
         private static void SetVFPoints(int GPUindex, params string[] namesAndValues)
         {
@@ -63,6 +61,7 @@ namespace gpuoccontrol.Tests
             }
         }
 
+        /// <summary>Reads an INI file into "section/key" = value.</summary>
         private static System.Collections.Generic.Dictionary<string, string> ReadIni(string path)
         {
             var values = new System.Collections.Generic.Dictionary<string, string>();
@@ -154,10 +153,8 @@ namespace gpuoccontrol.Tests
         public void SetManualCurve()
         {
             SetGPUs("[GPU0]\nOverclockMax=1000\n[GPU1]\nOverclockMax=1000\n");
-            for (int point = 39; point < 66; point++)
-            {
-                SetVFPoints(1, point.ToString(), (point * 2).ToString());
-            }
+            SetVFPoints(1, System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(
+                System.Linq.Enumerable.Range(39, 27), point => new[] { point.ToString(), (point * 2).ToString() })));
 
             Run("1_s_m");
 
