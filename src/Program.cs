@@ -109,8 +109,7 @@ namespace gpuoccontrol
             {
                 string coreoc = oc_param1_array[2];
 
-                // Conversion errors, including values outside the Int16 range, are swallowed here
-                // without a log entry.
+                // Conversion errors, including values outside the Int16 range, are logged as oc_FAIL.
                 try
                 {
                     if (ret == 0)
@@ -129,6 +128,7 @@ namespace gpuoccontrol
                 }
                 catch
                 {
+                    outlog.WriteEntry("oc_FAIL");
                 }
             }
             else if (oc_status == "m")
@@ -241,7 +241,7 @@ namespace gpuoccontrol
 
         /// <summary>
         /// Fills curve points 39 to 65 (27 points) with a straight ramp from the registry "min"
-        /// value to the "max" value. Both values are always read from the vf0 key.
+        /// value to the "max" value. Both values are read from the vf0 or vf1 key of that GPU.
         /// </summary>
         private static void Set_linearOffset(int GPUindex)
         {
@@ -250,15 +250,16 @@ namespace gpuoccontrol
 
             try
             {
-                ValueName = System.Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf0" + @"\", "max", "0"));
+                ValueName = System.Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", "max", "0"));
                 max = System.Convert.ToDouble(ValueName);
 
-                ValueName = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf0" + @"\", "min", "0").ToString();
+                ValueName = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", "min", "0").ToString();
                 min = System.Convert.ToDouble(ValueName);
             }
             catch
             {
                 outlog.WriteEntry("fail max=" + ValueName);
+                return;
             }
 
             // When min equals max, all 27 points get the same offset.
@@ -277,10 +278,10 @@ namespace gpuoccontrol
             if (min > max)
             {
                 double linear_offset = 0;
-                // The step is the span divided by 27 and rounded with banker's rounding. For
-                // example, min 270 and max 0 give a step of 10, so points run 270, 260, ... and
-                // are clamped at max.
-                linear_offset = System.Math.Round((min - max) / 27, 0);
+                // The step is the span divided by 26, the intervals between 27 points, and rounded
+                // with banker's rounding. For example, min 270 and max 0 give a step of 10, so
+                // points run 270, 260, ... and are clamped at max.
+                linear_offset = System.Math.Round((min - max) / 26, 0);
 
                 Set_VFOffset(GPUindex, 39, (int)min);
                 System.Threading.Thread.Sleep(100);
@@ -306,7 +307,7 @@ namespace gpuoccontrol
                 double linear_offset = 0;
                 // For example, min 0 and max 270 give a step of 10, so point 39 gets 0, point 40
                 // gets 10, and so on, clamped at 270.
-                linear_offset = System.Math.Round((max - min) / 27, 0);
+                linear_offset = System.Math.Round((max - min) / 26, 0);
 
                 Set_VFOffset(GPUindex, 39, (int)min);
                 System.Threading.Thread.Sleep(100);
@@ -335,7 +336,7 @@ namespace gpuoccontrol
         {
             for (int offset_value = 39; offset_value < 66; offset_value++)
             {
-                int keyvalue = System.Convert.ToInt16(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", offset_value.ToString(), "0").ToString());
+                int keyvalue = System.Convert.ToInt16((Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", offset_value.ToString(), "0") ?? "0").ToString());
                 Set_VFOffset(GPUindex, offset_value, keyvalue);
                 System.Threading.Thread.Sleep(100);
             }

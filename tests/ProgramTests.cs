@@ -130,23 +130,25 @@ namespace gpuoccontrol.Tests
         }
 
         [Xunit.Theory]
-        [Xunit.InlineData(0, 270, 10, 250, 270)]
+        [Xunit.InlineData(0, 0, 270, 10, 250, 270)]
         // Min above max gives a falling ramp, and point 65 is exactly max whatever the rounding did.
-        [Xunit.InlineData(300, 0, -11, 25, 0)]
-        public void SetLinearCurve(int min, int max, int step, int point64, int point65)
+        // GPU 1 reads its own key, vf1, and not the other GPU's.
+        [Xunit.InlineData(1, 310, 0, -12, 10, 0)]
+        public void SetLinearCurve(int gpu, int min, int max, int step, int point64, int point65)
         {
-            SetGPUs("[GPU0]\nOverclockMax=1000\n");
-            SetVFPoints(0, "min", min.ToString(), "max", max.ToString());
+            SetGPUs("[GPU0]\nOverclockMax=1000\n[GPU1]\nOverclockMax=1000\n");
+            SetVFPoints(gpu, "min", min.ToString(), "max", max.ToString());
+            SetVFPoints(1 - gpu, "min", "0", "max", "0");
 
-            Run("0_s_l");
+            Run(gpu + "_s_l");
 
             var state = State();
             for (int point = 39; point < 65; point++)
             {
-                Xunit.Assert.Equal((min + (point - 39) * step).ToString(), state["GPU0/" + point]);
+                Xunit.Assert.Equal((min + (point - 39) * step).ToString(), state["GPU" + gpu + "/" + point]);
             }
-            Xunit.Assert.Equal(point64.ToString(), state["GPU0/64"]);
-            Xunit.Assert.Equal(point65.ToString(), state["GPU0/65"]);
+            Xunit.Assert.Equal(point64.ToString(), state["GPU" + gpu + "/64"]);
+            Xunit.Assert.Equal(point65.ToString(), state["GPU" + gpu + "/65"]);
         }
 
         [Xunit.Fact]
