@@ -265,9 +265,9 @@ namespace gpuoccontrol
             // When min equals max, all 27 points get the same offset.
             if (min == max)
             {
-                for (int offset_value = 39; offset_value < 66; offset_value++)
+                for (int point_index = 39; point_index < 66; point_index++)
                 {
-                    Set_VFOffset(GPUindex, offset_value, (int)max);
+                    Set_VFOffset(GPUindex, point_index, (int)max);
                     // Each driver call is followed by a 100 ms pause. A full curve write therefore
                     // takes about 2.7 seconds.
                     System.Threading.Thread.Sleep(100);
@@ -286,7 +286,7 @@ namespace gpuoccontrol
                 Set_VFOffset(GPUindex, 39, (int)min);
                 System.Threading.Thread.Sleep(100);
 
-                for (int offset_value = 40; offset_value < 65; offset_value++)
+                for (int point_index = 40; point_index < 65; point_index++)
                 {
                     min = min - linear_offset;
                     // Clamping keeps a rounded-up step from overshooting the end value.
@@ -294,7 +294,7 @@ namespace gpuoccontrol
                     {
                         min = max;
                     }
-                    Set_VFOffset(GPUindex, offset_value, (int)min);
+                    Set_VFOffset(GPUindex, point_index, (int)min);
                     System.Threading.Thread.Sleep(100);
                 }
 
@@ -314,14 +314,14 @@ namespace gpuoccontrol
 
                 // This loop already reaches point 65. The call after it writes max to point 65 a
                 // second time.
-                for (int offset_value = 40; offset_value < 66; offset_value++)
+                for (int point_index = 40; point_index < 66; point_index++)
                 {
                     min = min + linear_offset;
                     if (min >= max)
                     {
                         min = max;
                     }
-                    Set_VFOffset(GPUindex, offset_value, (int)min);
+                    Set_VFOffset(GPUindex, point_index, (int)min);
                     System.Threading.Thread.Sleep(100);
                 }
                 Set_VFOffset(GPUindex, 65, (int)max);
@@ -334,10 +334,10 @@ namespace gpuoccontrol
         /// </summary>
         private static void Set_ManualOffset(int GPUindex)
         {
-            for (int offset_value = 39; offset_value < 66; offset_value++)
+            for (int point_index = 39; point_index < 66; point_index++)
             {
-                int keyvalue = System.Convert.ToInt16((Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", offset_value.ToString(), "0") ?? "0").ToString());
-                Set_VFOffset(GPUindex, offset_value, keyvalue);
+                int keyvalue = System.Convert.ToInt16((Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", point_index.ToString(), "0") ?? "0").ToString());
+                Set_VFOffset(GPUindex, point_index, keyvalue);
                 System.Threading.Thread.Sleep(100);
             }
         }
