@@ -246,19 +246,19 @@ namespace gpuoccontrol
         private static void Set_linearOffset(int GPUindex)
         {
             double min = 0, max = 0;
-            string ValueName = "";
+            string RegistryValue = "";
 
             try
             {
-                ValueName = System.Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", "max", "0"));
-                max = System.Convert.ToDouble(ValueName);
+                RegistryValue = System.Convert.ToString(Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", "max", "0"));
+                max = System.Convert.ToDouble(RegistryValue);
 
-                ValueName = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", "min", "0").ToString();
-                min = System.Convert.ToDouble(ValueName);
+                RegistryValue = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\hotkey\\VFPoint\\vf" + GPUindex.ToString() + @"\", "min", "0").ToString();
+                min = System.Convert.ToDouble(RegistryValue);
             }
             catch
             {
-                outlog.WriteEntry("fail max=" + ValueName);
+                outlog.WriteEntry("fail max=" + RegistryValue);
                 return;
             }
 
