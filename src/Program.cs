@@ -277,11 +277,10 @@ namespace gpuoccontrol
 
             if (min > max)
             {
-                double linear_offset = 0;
                 // The step is the span divided by 26, the intervals between 27 points, and rounded
                 // with banker's rounding. For example, min 270 and max 0 give a step of 10, so
                 // points run 270, 260, ... and are clamped at max.
-                linear_offset = System.Math.Round((min - max) / 26, 0);
+                double linear_offset = System.Math.Round((min - max) / 26, 0);
 
                 Set_VFOffset(GPUindex, 39, (int)min);
                 System.Threading.Thread.Sleep(100);
@@ -304,10 +303,9 @@ namespace gpuoccontrol
             }
             else
             {
-                double linear_offset = 0;
                 // For example, min 0 and max 270 give a step of 10, so point 39 gets 0, point 40
                 // gets 10, and so on, clamped at 270.
-                linear_offset = System.Math.Round((max - min) / 26, 0);
+                double linear_offset = System.Math.Round((max - min) / 26, 0);
 
                 Set_VFOffset(GPUindex, 39, (int)min);
                 System.Threading.Thread.Sleep(100);
